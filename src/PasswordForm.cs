@@ -43,10 +43,10 @@ namespace TalnoVel
             };
 
             // ---- 密码输入 ----
-            _txt.Left = 24;
-            // Top is relative to the bordered wrapper, not the card; the wrapper itself is placed
-            // at 96 on the card.
-            _txt.Top = 4;
+            _txt.Left = 1;
+            // Left and Top are relative to the bordered wrapper, not the card: inside its 1 px
+            // border. The wrapper itself is placed at 96 on the card.
+            _txt.Top = 1;
             _txt.Width = 328;
             _txt.PasswordChar = '●';
             var inputWrap = Theme.BorderedInput(_txt, 332);

@@ -129,7 +129,7 @@ namespace TalnoVel
         protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e)
         {
             var g = e.Graphics;
-            g.Clear(Color.White);
+            g.FillRectangle(Brushes.White, new Rectangle(Point.Empty, e.Item.Size));
             if (e.Item.Selected && e.Item.Enabled)
             {
                 using (var b = new SolidBrush(Theme.Seal))
@@ -162,8 +162,8 @@ namespace TalnoVel
     internal static class Cfg
     {
         /// <summary>
-        /// Placeholder settings. Only AutoStart is read from and written to config.json; the
-        /// server, key and password are never loaded from it.
+        /// Placeholder settings. Only AutoStart and Server are read from and written to
+        /// config.json; the key and password are never loaded from it.
         /// </summary>
         public static string Server = "https://callst.example";
         public static bool AutoStart = true;
@@ -186,6 +186,7 @@ namespace TalnoVel
                     {
                         var d0 = ser0.Deserialize<Dictionary<string, object>>(File.ReadAllText(AppDataConfig));
                         if (d0 != null) AutoStart = Bool(d0, "autostart", AutoStart);
+                        if (d0 != null && Net.Str(d0, "server").Length > 0) Server = Net.Str(d0, "server");
                     }
                     catch (Exception ex0) { Log.W("config", "读取失败: " + ex0.Message); }
                 }
@@ -199,6 +200,7 @@ namespace TalnoVel
                 var ser = new JavaScriptSerializer();
                 var d = new Dictionary<string, object>();
                 d["autostart"] = AutoStart;
+                d["server"] = Server;
                 File.WriteAllText(AppDataConfig, ser.Serialize(d), new UTF8Encoding(false));
             }
             catch (Exception ex) { Log.W("config", "保存失败: " + ex.Message); }
@@ -549,13 +551,13 @@ namespace TalnoVel
         }
         /// <summary>
         /// Controls do not dispose a font they are given, so the old one is disposed here once it
-        /// has been replaced.
+        /// has been replaced, unless it is the shared default font the control inherited.
         /// </summary>
         private static void SetFont(Control c, Font f)
         {
             var old = c.Font;
             c.Font = f;
-            if (old != null) old.Dispose();
+            if (old != null && old != Control.DefaultFont) old.Dispose();
         }
 
         public void ShowCall(CallInfo c)
