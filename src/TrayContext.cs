@@ -72,6 +72,7 @@ namespace TalnoVel
             var miTest = MenuItem("立即检测呼叫", (s, e) => _poller.TriggerNow());
 
             _miAuto.Checked = Cfg.AutoStart;
+            _miAuto.CheckOnClick = true;
             _miAuto.Click += (s, e) =>
             {
                 // The check state is read after the click has toggled it, so this saves the new

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -197,17 +198,26 @@ namespace TalnoVel.Tests
         }
 
         [Fact]
-        public void AutoStartSetsAndRemovesRunValue()
+        public void AutoStartMenuTogglesSavesAndSetsRunValue()
         {
             const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
             var before = Registry.CurrentUser.CreateSubKey(run).GetValue("TalnoVel");
             try
             {
-                Cfg.AutoStart = true;
-                Cfg.ApplyAutoStart();
-                Assert.Equal("\"" + Application.ExecutablePath + "\"", Registry.CurrentUser.OpenSubKey(run).GetValue("TalnoVel"));
+                Cfg.Server = "http://127.0.0.1:" + FreePort();
                 Cfg.AutoStart = false;
-                Cfg.ApplyAutoStart();
+                var tray = new TrayContext();
+                var flags = BindingFlags.Instance | BindingFlags.NonPublic;
+                ((Poller)typeof(TrayContext).GetField("_poller", flags).GetValue(tray)).Stop();
+                var item = (ToolStripMenuItem)typeof(TrayContext).GetField("_miAuto", flags).GetValue(tray);
+
+                item.PerformClick();
+                Cfg.Load();
+                Assert.True(Cfg.AutoStart);
+                Assert.Equal("\"" + Application.ExecutablePath + "\"", Registry.CurrentUser.OpenSubKey(run).GetValue("TalnoVel"));
+                item.PerformClick();
+                Cfg.Load();
+                Assert.False(Cfg.AutoStart);
                 Assert.Null(Registry.CurrentUser.OpenSubKey(run).GetValue("TalnoVel"));
             }
             finally
