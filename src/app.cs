@@ -186,7 +186,7 @@ namespace TalnoVel
                     {
                         var d0 = ser0.Deserialize<Dictionary<string, object>>(File.ReadAllText(AppDataConfig));
                         if (d0 != null) AutoStart = Bool(d0, "autostart", AutoStart);
-                        if (d0 != null && Net.Str(d0, "server").Length > 0) Server = Net.Str(d0, "server");
+                        if (Net.Str(d0, "server").Length > 0) Server = Net.Str(d0, "server");
                     }
                     catch (Exception ex0) { Log.W("config", "读取失败: " + ex0.Message); }
                 }

@@ -55,10 +55,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(200, {"calls": list(calls)})
 
     def do_POST(self):
-        try:
-            d = json.loads(self.rfile.read(int(self.headers.get("Content-Length", "0"))) or b"{}")
-        except ValueError:
-            return self.answer(400, {"error": "bad json"})
+        d = json.loads(self.rfile.read(int(self.headers.get("Content-Length", "0"))) or b"{}")
         with lock:
             if self.path == "/api/client/ack":
                 if d.get("key") != KEY:
