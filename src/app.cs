@@ -142,8 +142,8 @@ namespace TalnoVel
             var lbl = it as ToolStripLabel;
             if (lbl != null)
             {
-                // A new Font is created here on every paint and never disposed.
-                TextRenderer.DrawText(e.Graphics, it.Text, Theme.Disp(12f), new Rectangle(new Point(14, 0), it.Size), Theme.Ink, TextFormatFlags.VerticalCenter);
+                using (var f = Theme.Disp(12f))
+                    TextRenderer.DrawText(e.Graphics, it.Text, f, new Rectangle(new Point(14, 0), it.Size), Theme.Ink, TextFormatFlags.VerticalCenter);
                 return;
             }
             var mi = it as ToolStripMenuItem;
@@ -152,8 +152,9 @@ namespace TalnoVel
                 TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
             if (mi != null && mi.Checked)
             {
-                TextRenderer.DrawText(e.Graphics, "\u2713", Theme.Body(10.5f, true), new Rectangle(8, 0, 18, it.Height),
-                    it.Selected ? Theme.PaperText : Theme.Seal, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (var f = Theme.Body(10.5f, true))
+                    TextRenderer.DrawText(e.Graphics, "\u2713", f, new Rectangle(8, 0, 18, it.Height),
+                        it.Selected ? Theme.PaperText : Theme.Seal, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         }
     }

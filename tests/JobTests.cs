@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -100,6 +101,17 @@ namespace TalnoVel.Tests
 
         [Fact]
         public void CallFormShowsTeacherAndStudentAndAcksOnClose()
+        {
+            // A disposed shared font makes Mono's Show spin for ever, so the form runs on its own
+            // thread and a hang fails here.
+            Exception err = null;
+            var t = new Thread(() => { try { ShowCallAndClose(); } catch (Exception e) { err = e; } }) { IsBackground = true };
+            t.Start();
+            Assert.True(t.Join(30000), "ShowCall hung");
+            if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
+        }
+
+        private void ShowCallAndClose()
         {
             Cfg.Server = _server.Url;
             var id = Teacher("/api/call", "{\"teacher\":\"张老师\",\"student\":\"丙\"}");
