@@ -179,18 +179,16 @@ namespace TalnoVel
 
         public static void Load()
         {
+            var ser = new JavaScriptSerializer();
+            if (File.Exists(AppDataConfig))
             {
-                var ser0 = new JavaScriptSerializer();
-                if (File.Exists(AppDataConfig))
+                try
                 {
-                    try
-                    {
-                        var d0 = ser0.Deserialize<Dictionary<string, object>>(File.ReadAllText(AppDataConfig));
-                        if (d0 != null) AutoStart = Bool(d0, "autostart", AutoStart);
-                        if (Net.Str(d0, "server").Length > 0) Server = Net.Str(d0, "server");
-                    }
-                    catch (Exception ex0) { Log.W("config", "读取失败: " + ex0.Message); }
+                    var d = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(AppDataConfig));
+                    if (d != null) AutoStart = Bool(d, "autostart", AutoStart);
+                    if (Net.Str(d, "server").Length > 0) Server = Net.Str(d, "server");
                 }
+                catch (Exception ex) { Log.W("config", "读取失败: " + ex.Message); }
             }
         }
         public static void Save()
