@@ -631,17 +631,17 @@ namespace TalnoVel
                         string tp = Net.Str(it, "type");
                         // Error and system entries are skipped and are not counted.
                         if (tp == "error" || tp == "system") continue; // teachers don't need maintenance noise here
-                        string t0 = Net.Str(it, "teacher");
-                        string st0 = Net.Str(it, "student");
-                        string det0 = Net.Str(it, "detail");
-                        if (t0.Length > 0 && !t0.EndsWith("老师", StringComparison.Ordinal)) t0 += " 老师";
+                        string teacher = Net.Str(it, "teacher");
+                        string student = Net.Str(it, "student");
+                        string detail = Net.Str(it, "detail");
+                        if (teacher.Length > 0 && !teacher.EndsWith("老师", StringComparison.Ordinal)) teacher += " 老师";
                         string label;
-                        if (tp == "call") label = "呼叫 · " + t0 + " → " + st0 + "（等待确认）";
-                        else if (tp == "acked") label = "已确认 · " + t0 + " → " + st0;
-                        else if (tp == "replaced") label = "已取消 · " + t0 + " → " + st0;
+                        if (tp == "call") label = "呼叫 · " + teacher + " → " + student + "（等待确认）";
+                        else if (tp == "acked") label = "已确认 · " + teacher + " → " + student;
+                        else if (tp == "replaced") label = "已取消 · " + teacher + " → " + student;
                         else if (tp == "login") label = "登录 · 教师进入呼叫台";
                         else if (tp == "login_fail") label = "登录 · 密码错误尝试";
-                        else if (tp == "manage") label = "名单 · " + det0;
+                        else if (tp == "manage") label = "名单 · " + detail;
                         else label = tp;
                         sb.Append("[").Append(Net.Str(it, "time")).Append("]  ").AppendLine(label);
                         count++;
