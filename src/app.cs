@@ -231,7 +231,7 @@ namespace TalnoVel
     internal static class Log
     {
         private static readonly object Gate = new object();
-        private static string File_
+        private static string FilePath
         {
             get
             {
@@ -248,8 +248,8 @@ namespace TalnoVel
                 // Needed because both the poller and the ack tasks write from other threads.
                 lock (Gate)
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(File_));
-                    File.AppendAllText(File_,
+                    Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                    File.AppendAllText(FilePath,
                         string.Format("[{0:yyyy-MM-dd HH:mm:ss}] [{1}] {2}\r\n", DateTime.Now, tag, msg), new UTF8Encoding(false));
                 }
             }
