@@ -24,8 +24,7 @@ namespace TalnoVel
 
             // Reading Handle forces the hidden anchor form's window to exist, because BeginInvoke
             // from the poller thread throws if no handle has been created yet.
-            var h = _anchor.Handle; // 触发 handle 创建，供后台线程 BeginInvoke
-            _ = h;
+            _ = _anchor.Handle; // 触发 handle 创建，供后台线程 BeginInvoke
 
             // 托盘图标
             _tray.Icon = MakeIcon();
@@ -195,7 +194,7 @@ namespace TalnoVel
                     using (var inner = Rounded(7, 7, 50, 50, 10))
                     using (var p = new Pen(Color.FromArgb(120, Theme.PaperText), 2f))
                         g.DrawPath(p, inner);
-                    System.Windows.Forms.TextRenderer.DrawText(g, "呼", Theme.Disp(30f, true),
+                    TextRenderer.DrawText(g, "呼", Theme.Disp(30f, true),
                         new Rectangle(0, 0, 64, 64), Theme.PaperText,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                     // The bitmap is disposed here while the icon keeps its own HICON.
