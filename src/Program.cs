@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace TalnoVel
@@ -67,7 +68,7 @@ namespace TalnoVel
             {
                 // Copies OpenForms first, because closing a form removes it from the collection
                 // during the loop.
-                foreach (var f in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<Form>(Application.OpenForms)))
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList())
                 {
                     try { f.Close(); } catch { }
                 }
