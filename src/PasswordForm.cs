@@ -51,7 +51,7 @@ namespace TalnoVel
             _txt.PasswordChar = '●';
             var inputWrap = Theme.BorderedInput(_txt, 332);
             inputWrap.Left = 24;
-            inputWrap.Top = 4 + 92;
+            inputWrap.Top = 96;
 
             _err.Left = 24;
             _err.Top = 140;
