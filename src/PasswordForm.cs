@@ -68,7 +68,7 @@ namespace TalnoVel
             var cancel = Theme.QuietButton("取 消", 76, 38);
             // Places cancel 12 px left of the 100 px confirm button, so both end at the same right
             // edge: 256 - 76 - 12 = 168.
-            cancel.Left = ok.Left - 76 - 12;
+            cancel.Left = ok.Left - cancel.Width - 12;
             cancel.Top = 172;
             cancel.Click += (s, e) => Close();
 
